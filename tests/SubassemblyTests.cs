@@ -61,15 +61,16 @@ namespace Subassembly.Tests
         }
 
         [Fact]
-        public void ProxyIsNotLoadedWithoutTemplate()
+        public void ExistingProxyIsLoadedWithoutTemplate()
         {
             RunHost();
             File.Delete(Template);
 
             var (exitCode, output) = RunHost();
 
-            Assert.NotEqual(0, exitCode);
-            Assert.DoesNotContain(ProxyLine, output);
+            Assert.Equal(0, exitCode);
+            Assert.Equal(new[] { "GetLogicalNames", "GetInputParameters", "GetOutputParameters", "Draw" }.Select(call => call + ProxyLine),
+                output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         }
 
         [Fact]

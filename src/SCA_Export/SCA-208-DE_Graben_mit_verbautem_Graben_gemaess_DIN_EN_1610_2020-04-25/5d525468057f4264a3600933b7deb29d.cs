@@ -31,7 +31,7 @@ namespace Subassembly
 
             bool needRecompile = false;
             
-            //rebuild the dll if it doesn't exist or the template file is newer; without a template an existing dll is not loaded
+            //rebuild the dll if it doesn't exist or the template file is newer; without a template an existing dll is loaded as it is
             if (!File.Exists(dllFile)) needRecompile = true;
             else
             {
@@ -40,10 +40,6 @@ namespace Subassembly
                     DateTime dllWriteTime = File.GetLastWriteTime(dllFile);
                     DateTime templateWriteTime = File.GetLastWriteTime(templateFilePath);
                     if (dllWriteTime < templateWriteTime) needRecompile = true;
-                }
-                else
-                {
-                    return;
                 }
             }
 

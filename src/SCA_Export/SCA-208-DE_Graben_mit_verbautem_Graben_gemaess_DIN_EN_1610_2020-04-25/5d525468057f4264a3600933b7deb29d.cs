@@ -50,10 +50,7 @@ namespace Subassembly
                 proxySourceCode = proxySourceCode.Replace("%XamlFileName_Proxy%", "5d525468057f4264a3600933b7deb29d");
                 proxySourceCode = proxySourceCode.Replace("%Version_Proxy%", "13.0.613.0");
 
-                string windowFormAssemblyName = "System.Windows.Forms.dll";
-                string microsoftCSharpAssemblyName = "Microsoft.CSharp.dll";
-                string systemAssemblyName = "System.dll";
-                string[] assembliesReferenced = { windowFormAssemblyName, microsoftCSharpAssemblyName, systemAssemblyName };
+                string[] assembliesReferenced = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 if (File.Exists(dllFile)) File.Delete(dllFile);
                 CompileCodes(proxySourceCode, assembliesReferenced, dllFile);
